@@ -121,9 +121,8 @@ namespace PrintQueueTidy
                 Console.WriteLine(" [/pause] - Wait after completion of the task");
                 Console.WriteLine("");
                 Console.WriteLine("For example:-");
-                // The command line can include quotes and arguments, so the shown name may not be
-                // the bare program name.
-                string filename = Path.GetFileNameWithoutExtension(System.Environment.CommandLine);
+                // The program's own path comes first on the command line, ahead of its arguments.
+                string filename = Path.GetFileNameWithoutExtension(System.Environment.GetCommandLineArgs()[0]);
                 Console.WriteLine(string.Format("{0} /days 2 /users anna,ben,chris", filename));
                 Console.WriteLine("");
             }
