@@ -99,11 +99,16 @@ static char16_t *utf16(const char *s, size_t *size)
     return convert("UTF-16LE", "UTF-8", s, strlen(s), size);
 }
 
-static char *spool_path(const char *name)
+static const char *spool_dir(void)
 {
     const char *dir = getenv("SPOOL_DIR");
+    return dir ? dir : "spool";
+}
+
+static char *spool_path(const char *name)
+{
     char *path;
-    asprintf(&path, "%s/%s", dir ? dir : "spool", name);
+    asprintf(&path, "%s/%s", spool_dir(), name);
     return path;
 }
 
@@ -154,8 +159,7 @@ BOOL EnumPrintersW(uint32_t Flags, const char16_t *Name, uint32_t Level, void *p
         return fail(ERROR_INVALID_LEVEL);
     struct dirent **entries = NULL;
     struct stat st;
-    const char *dir = getenv("SPOOL_DIR");
-    int found = Flags & PRINTER_ENUM_LOCAL ? scandir(dir ? dir : "spool", &entries, NULL, alphasort) : 0;
+    int found = Flags & PRINTER_ENUM_LOCAL ? scandir(spool_dir(), &entries, NULL, alphasort) : 0;
     char16_t *names[found > 0 ? found : 1];
     size_t sizes[found > 0 ? found : 1], count = 0, needed = 0;
     (void)Name;
