@@ -81,7 +81,8 @@ static BOOL fail(int code)
     return 0;
 }
 
-/* Converts with iconv into a new zero-terminated string; *size gets its bytes, terminator too. */
+/* Converts with iconv into a new zero-terminated string; for a UTF-16 result, *size (where given)
+ * gets its bytes, terminator too. */
 static void *convert(const char *to, const char *from, const void *in, size_t inSize, size_t *size)
 {
     size_t room = inSize * 2;
@@ -90,7 +91,7 @@ static void *convert(const char *to, const char *from, const void *in, size_t in
     iconv(cd, &next, &inSize, &end, &room);
     iconv_close(cd);
     if (size)
-        *size = end - out + (strcmp(to, "UTF-8") ? sizeof(char16_t) : 1);
+        *size = end - out + sizeof(char16_t);
     return out;
 }
 
