@@ -57,7 +57,7 @@ namespace PrintQueueTidy
         [DllImport("winspool.drv", EntryPoint = "ClosePrinter", SetLastError = true)]
         public static extern int ClosePrinter(IntPtr hPrinter);
 
-        [DllImport("winspool.drv", EntryPoint = "SetJobW", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("winspool.drv", EntryPoint = "SetJobW", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         public static extern int SetJob(IntPtr hPrinter,
             UInt32 JobId,
             UInt32 Level,
