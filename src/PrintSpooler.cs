@@ -52,7 +52,7 @@ namespace PrintQueueTidy
         /// </summary>
         [DllImport("winspool.Drv", EntryPoint = "OpenPrinterW", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         public static extern bool OpenPrinter([MarshalAs(UnmanagedType.LPWStr)]
-           string szPrinter, out IntPtr hPrinter, PRINTER_DEFAULTS pDefault);
+           string szPrinter, out IntPtr hPrinter, ref PRINTER_DEFAULTS pDefault);
 
         [DllImport("winspool.drv", EntryPoint = "ClosePrinter", SetLastError = true)]
         public static extern int ClosePrinter(IntPtr hPrinter);
@@ -296,7 +296,7 @@ namespace PrintQueueTidy
             int lastWin32Error = 0;
             IntPtr hPrinter = IntPtr.Zero;
             PRINTER_DEFAULTS defaults = new PRINTER_DEFAULTS();
-            if (!OpenPrinter(printerName, out hPrinter, defaults))
+            if (!OpenPrinter(printerName, out hPrinter, ref defaults))
             {
                 lastWin32Error = Marshal.GetLastWin32Error();
                 throw new Win32Exception(lastWin32Error);
@@ -368,7 +368,7 @@ namespace PrintQueueTidy
             }
 
             ;
-            if (!OpenPrinter(printJob.pPrinterName, out hPrinter, defaults))
+            if (!OpenPrinter(printJob.pPrinterName, out hPrinter, ref defaults))
             {
                 lastWin32Error = Marshal.GetLastWin32Error();
                 throw new Win32Exception(lastWin32Error);

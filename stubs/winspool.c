@@ -188,7 +188,7 @@ BOOL EnumPrintersW(uint32_t Flags, const char16_t *Name, uint32_t Level, void *p
     return needed <= cbBuf ? 1 : fail(ERROR_INSUFFICIENT_BUFFER);
 }
 
-BOOL OpenPrinterW(const char16_t *pPrinterName, void **phPrinter, PRINTER_DEFAULTS pDefault)
+BOOL OpenPrinterW(const char16_t *pPrinterName, void **phPrinter, const PRINTER_DEFAULTS *pDefault)
 {
     size_t length = 0;
     while (pPrinterName[length])
@@ -196,7 +196,7 @@ BOOL OpenPrinterW(const char16_t *pPrinterName, void **phPrinter, PRINTER_DEFAUL
     char *name = convert("UTF-8", "UTF-16LE", pPrinterName, length * sizeof(char16_t), NULL);
     char *path = spool_path(name);
     struct stat st;
-    int admin = (pDefault.DesiredAccess & PRINTER_ACCESS_ADMINISTER) != 0;
+    int admin = (pDefault->DesiredAccess & PRINTER_ACCESS_ADMINISTER) != 0;
     int code = stat(path, &st) != 0 || !S_ISREG(st.st_mode) ? ERROR_INVALID_PRINTER_NAME
                : admin && !(st.st_mode & S_IWUSR)            ? ERROR_ACCESS_DENIED
                                                              : 0;
