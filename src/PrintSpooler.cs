@@ -23,7 +23,7 @@ namespace PrintQueueTidy
         /// Level 1 asks for JOB_INFO_1 records; FirstJob and NoJobs pick the window of queue
         /// positions returned.
         /// </summary>
-        [DllImport("Winspool.drv", EntryPoint = "EnumJobsW", CharSet = CharSet.Unicode, SetLastError = true)]
+        [DllImport("winspool.drv", EntryPoint = "EnumJobsW", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern bool EnumJobs(
              IntPtr hPrinter,
              UInt32 FirstJob,
@@ -50,7 +50,7 @@ namespace PrintQueueTidy
         /// Passing a PRINTER_DEFAULTS whose DesiredAccess is zero requests the default access,
         /// enough for reading the queue.
         /// </summary>
-        [DllImport("winspool.Drv", EntryPoint = "OpenPrinterW", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("winspool.drv", EntryPoint = "OpenPrinterW", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         public static extern bool OpenPrinter([MarshalAs(UnmanagedType.LPWStr)]
            string szPrinter, out IntPtr hPrinter, ref PRINTER_DEFAULTS pDefault);
 
