@@ -363,11 +363,8 @@ namespace PrintQueueTidy
             int lastWin32Error = 0;
             IntPtr hPrinter = IntPtr.Zero;
             PRINTER_DEFAULTS defaults = new PRINTER_DEFAULTS();
-            {
-                defaults.DesiredAccess = PRINTER_ACCESS_ADMINISTER;
-            }
+            defaults.DesiredAccess = PRINTER_ACCESS_ADMINISTER;
 
-            ;
             if (!OpenPrinter(printJob.pPrinterName, out hPrinter, ref defaults))
             {
                 lastWin32Error = Marshal.GetLastWin32Error();
