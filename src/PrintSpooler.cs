@@ -109,8 +109,7 @@ namespace PrintQueueTidy
             /// </summary>
             public DateTime ToDateTime()
             {
-                DateTime dt = new DateTime(Year, Month, Day, Hour, Minute, Second, DateTimeKind.Utc);
-                return dt;
+                return new DateTime(Year, Month, Day, Hour, Minute, Second, DateTimeKind.Utc);
             }
         }        
 
